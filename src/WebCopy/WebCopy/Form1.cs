@@ -272,7 +272,7 @@ namespace WindowsApplication1
 			// 
 			this.btnHelp.Location = new System.Drawing.Point(168, 80);
 			this.btnHelp.Name = "btnHelp";
-			this.btnHelp.Size = new System.Drawing.Size(48, 20);
+			this.btnHelp.Size = new System.Drawing.Size(48, 23);
 			this.btnHelp.TabIndex = 16;
 			this.btnHelp.Text = "help";
 			this.btnHelp.Click += new System.EventHandler(this.btnHelp_Click);
