@@ -77,8 +77,12 @@ namespace WebCopy.Tests
 		private string OnServer(string name)
 		{	return Path.Combine(server.Root, name);
 		}
+		// The transfer protocol of Data sent in parts of 1 kB
+		private static string Protocol(string fileName)
+		{	return String.Join(Environment.NewLine, fileName, "3", "1000", "500", "");
+		}
 		private void PutTransfer(string fileName)
-		{	File.WriteAllText(OnServer(PROTOCOL_FILE), String.Join(Environment.NewLine, fileName, "3", "1000", "500", ""));
+		{	File.WriteAllText(OnServer(PROTOCOL_FILE), Protocol(fileName));
 			for(int i = 0, offset = 0; i < 3; offset += PartSizes[i++])
 				File.WriteAllBytes(OnServer(Part(i)), Data.Skip(offset).Take(PartSizes[i]).ToArray());
 		}
@@ -101,8 +105,7 @@ namespace WebCopy.Tests
 			string protocol = null;
 			List<byte[]> parts = new List<byte[]>();
 			Thread receiver = new Thread(() =>
-			{	string expected = String.Join(Environment.NewLine, "sent.bin", "3", "1000", "500", "");
-				protocol = System.Text.Encoding.UTF8.GetString(Take(PROTOCOL_FILE, expected.Length));
+			{	protocol = System.Text.Encoding.UTF8.GetString(Take(PROTOCOL_FILE, Protocol("sent.bin").Length));
 				for(int i = 0; i < 3; i++)
 					parts.Add(Take(Part(i), PartSizes[i]));
 			});
@@ -112,7 +115,7 @@ namespace WebCopy.Tests
 				Find(form, "tbSize").Text = "1";
 				Press(form, "tabPage1", "btnSend");
 				receiver.Join();
-				Assert.Equal(new[] { "sent.bin", "3", "1000", "500", "" }, protocol.Split(new[] { Environment.NewLine }, StringSplitOptions.None));
+				Assert.Equal(Protocol("sent.bin"), protocol);
 				Assert.Equal(Data, parts.SelectMany(p => p).ToArray());
 				Assert.EndsWith("Transfer completed!", Find(form, "tbOutput").Text);
 			}
@@ -144,7 +147,7 @@ namespace WebCopy.Tests
 			{	Press(form, "tabPage2", "btnReceive");
 				Assert.EndsWith("Logging to server.....failure", Find(form, "tbOutput").Text);
 			}
-			File.WriteAllText(OnServer(PROTOCOL_FILE), String.Join(Environment.NewLine, "..", "3", "1000", "500", ""));
+			File.WriteAllText(OnServer(PROTOCOL_FILE), Protocol(".."));
 			using(Form1 form = Open("127.0.0.1", "secret"))
 			{	Press(form, "tabPage2", "btnReceive");
 				Assert.EndsWith("Parsing transfer protocol.....failure", Find(form, "tbOutput").Text);
