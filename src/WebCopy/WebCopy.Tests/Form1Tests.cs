@@ -112,7 +112,7 @@ namespace WebCopy.Tests
 			receiver.Start();
 			using(Form1 form = Open("127.0.0.1", "secret"))
 			{	Find(form, "tbFile").Text = file;
-				Find(form, "tbSize").Text = "1";
+				Find(form, "tbSize").Text = "1.0";
 				Press(form, "tabPage1", "btnSend");
 				receiver.Join();
 				Assert.Equal(Protocol("sent.bin"), protocol);
@@ -142,6 +142,12 @@ namespace WebCopy.Tests
 				Press(form, "tabPage1", "btnSend");
 				Assert.EndsWith("ERROR: Invalid info", Find(form, "tbOutput").Text);
 				Assert.Empty(Directory.GetFileSystemEntries(server.Root));
+			}
+			using(Form1 form = Open("127.0.0.1", "secret"))
+			{	Find(form, "tbFile").Text = typeof(Form1).Assembly.Location;
+				Find(form, "tbSize").Text = "0";
+				Press(form, "tabPage1", "btnSend");
+				Assert.EndsWith("ERROR: Invalid info", Find(form, "tbOutput").Text);
 			}
 			using(Form1 form = Open("127.0.0.1", "wrong"))
 			{	Press(form, "tabPage2", "btnReceive");

@@ -457,11 +457,18 @@ namespace WindowsApplication1
 			
 			// get part size, total length and number of parts
 			if(bSending)
-			{	g_lPartSize = (Convert.ToInt64(tbSize.Text.Trim(),10)) * 1000;
-				FileInfo fi = new FileInfo(g_strFile);
-				g_lFileSize = fi.Length;
-				g_lNumParts = g_lFileSize/g_lPartSize + 1;
-				g_lLastPartSize = g_lFileSize-(g_lNumParts-1)*g_lPartSize;
+			{	try
+				{	g_lPartSize = (long)(Convert.ToDecimal(tbSize.Text.Trim(),System.Globalization.CultureInfo.InvariantCulture) * 1000);
+					FileInfo fi = new FileInfo(g_strFile);
+					g_lFileSize = fi.Length;
+					g_lNumParts = g_lFileSize/g_lPartSize + 1;
+					g_lLastPartSize = g_lFileSize-(g_lNumParts-1)*g_lPartSize;
+				}
+				catch(Exception)
+				{	tbOutput.AppendText(Environment.NewLine);
+					tbOutput.AppendText("ERROR: Invalid info");
+					return false;
+				}
 			}
 			return true;
 		}
