@@ -578,7 +578,7 @@ namespace WindowsApplication1
 				else
 					lPartSize = g_lPartSize;
 				for(long j=0;j<lPartSize;j++)
-					fspo.WriteByte(((byte)(fso.ReadByte())));
+					fspo.WriteByte((byte)(fso.ReadByte()));
 				fso.Close();
 				fspo.Close();
 
